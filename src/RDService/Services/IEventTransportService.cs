@@ -1,0 +1,19 @@
+using QuasaVo.RDService.Entities;
+
+namespace QuasaVo.RDService.Services
+{
+    internal delegate void EventReceived(object sender, EventReceivedEventArgs args);
+
+    internal interface IEventTransportService
+    {
+        bool IsConnected { get; }
+
+        /// <summary>
+        /// Handlers registered here receive incoming events. Send carries outgoing Event objects,
+        /// and IsConnected reports the link state.
+        /// </summary>
+        void Subscribe(EventReceived eventReceived);
+
+        void Send(Event e);
+    }
+}

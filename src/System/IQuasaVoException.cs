@@ -1,0 +1,19 @@
+using System.Security.Permissions;
+
+namespace QuasaVo.System
+{
+    public interface IQuasaVoException
+    {
+        #region properties
+
+        /// <summary>
+        /// Numeric code that identifies the error.
+        /// </summary>
+        int Code
+        {
+            get;
+        }
+
+        #endregion
+    }
+}
