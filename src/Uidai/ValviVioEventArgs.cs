@@ -18,7 +18,7 @@ namespace QuasaVo.Uidai
         /// Gets the message. This property is read-only.
         /// </summary>
         /// <value>The message.</value>
-        public string Message
+        public string EventDetails
         {
             get
             {
@@ -30,7 +30,7 @@ namespace QuasaVo.Uidai
         /// Gets the event type. This property is read-only.
         /// </summary>
         /// <value>The event type.</value>
-        public ValviVioEventType Type
+        public ValviVioEventType EventType
         {
             get
             {
@@ -93,6 +93,11 @@ namespace QuasaVo.Uidai
             }
         }
 
+        /// <summary>
+        /// Gets or sets the face capture response a handler hands back to the native library.
+        /// </summary>
+        public ValviVioCaptureFaceResponse Response { get; set; }
+
         #endregion
 
         /// <summary> 
@@ -141,6 +146,17 @@ namespace QuasaVo.Uidai
         {
             this.image = image;
         }
+
+        public ValviVioPreviewEventArgs(String status, UInt32 width, UInt32 height, byte[] image) : this(image)
+        {
+            Status = status;
+            Width = width;
+            Height = height;
+        }
+
+        public String Status { get; }
+        public UInt32 Width { get; }
+        public UInt32 Height { get; }
     }
 
     /// <summary>
@@ -306,7 +322,27 @@ namespace QuasaVo.Uidai
             }
         }
 
+        /// <summary>
+        /// Gets the request the native library asks to send.
+        /// </summary>
+        public ValviVioSendPacket SendPacket { get; }
+
+        /// <summary>
+        /// Gets or sets the answer a handler hands back to the native library.
+        /// </summary>
+        public ValviVioReceivePacket ReceivePacket { get; set; }
+
         #endregion
+
+        /// <summary>
+        /// Constructor for an outgoing request of the native library.
+        /// </summary>
+        /// <param name="sendPacket">The request.</param>
+        public ValviVioSendReceiveEventArgs(ValviVioSendPacket sendPacket)
+            : this(sendPacket.Protocol, sendPacket.Method, sendPacket.Host, sendPacket.Path, null, null)
+        {
+            SendPacket = sendPacket;
+        }
 
         /// <summary> 
         /// Constructor for a new instance of the ValviVioSendReceiveEventArgs class.

@@ -45,6 +45,6 @@ namespace QuasaVo.RDService.Entities
     public class AdditionalInfo
     {
         [XmlElement(ElementName = "Param")]
-        public System.Collections.Generic.List<DeviceInfoParam> Parameters { get; set; }
+        public global::System.Collections.Generic.List<DeviceInfoParam> Parameters { get; set; }
     }
 }

@@ -38,7 +38,12 @@ namespace QuasaVo.RDService.IO
 
             // Message mode keeps each write as one message. The instance limit allows more servers
             // under the same name, and Asynchronous backs the Begin/End calls.
-            ServerPipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut,
+            // Off Windows a pipe takes neither a PipeSecurity nor message mode, so there the same
+            // pipe opens in byte mode without the ACL; BasePipe frames each message itself.
+            ServerPipeStream = Environment.OSVersion.Platform != PlatformID.Win32NT
+                ? new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 1024, 1024)
+                : new NamedPipeServerStream(pipeName, PipeDirection.InOut,
                 NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message,
                 PipeOptions.Asynchronous, 1024, 1024, security);
 

@@ -2,8 +2,6 @@ using QuasaVo.RDService.Entities;
 
 namespace QuasaVo.RDService.Services
 {
-    internal delegate void EventReceived(object sender, EventReceivedEventArgs args);
-
     internal interface IEventTransportService
     {
         bool IsConnected { get; }

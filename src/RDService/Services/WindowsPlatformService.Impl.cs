@@ -183,7 +183,7 @@ namespace QuasaVo.RDService.Services
 
             if (!GetVolumeInformation(null, null, 0, out volumeSerialNumber, out maximumComponentLength, out fileSystemFeatures, null, 0))
             {
-                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                throw new global::System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
             }
 
             return volumeSerialNumber.ToString();
@@ -217,7 +217,7 @@ namespace QuasaVo.RDService.Services
 
             if (!SetSystemTime(ref time))
             {
-                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                throw new global::System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
             }
         }
 

@@ -11,11 +11,11 @@ namespace QuasaVo.RDService.Settings
     /// The appSettings collection is loaded once in the constructor, but each property reads and
     /// converts its key again on every access.
     /// </summary>
-    internal class AppSettings : IAppSettings
+    internal class ExeConfigurationAppSettings : IAppSettings
     {
         private KeyValueConfigurationCollection keyValues;
 
-        public AppSettings()
+        public ExeConfigurationAppSettings()
         {
             //IF TLS last update is not installed, add TLS 1.1 and 1.2
             //https://blogs.technet.microsoft.com/askpfeplat/2014/01/15/enabling-tls-1-1-and-tls-1-2-as-a-default-secure-protocols-in-winhttp-in-windows/
