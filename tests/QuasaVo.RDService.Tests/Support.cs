@@ -1,0 +1,213 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Concurrent;
+using System.Configuration;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using log4net.Appender;
+using log4net.Config;
+using Newtonsoft.Json;
+using QuasaVo.RDService.Entities;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QuasaVo.RDService.Tests
+{
+    /// <summary>
+    /// The started program (Program's own wiring over the device stand-in), a management server
+    /// that serves the heartbeat and other files, and the log.
+    /// </summary>
+    public sealed class ServiceFixture : IDisposable
+    {
+        public const string Url = "http://127.0.0.1:11100";
+
+        public readonly MemoryAppender Log = new MemoryAppender();
+        public readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
+        public readonly string ManagementServer;
+        public int HeartbeatRequests;
+
+        private readonly HttpListener _management = new HttpListener();
+        private readonly Program _program;
+
+        public ServiceFixture()
+        {
+            BasicConfigurator.Configure(Log);
+            ManagementServer = $"http://127.0.0.1:{FreePort()}";
+            _management.Prefixes.Add(ManagementServer + "/");
+            _management.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+            Heartbeat(string.Empty);
+            Environment.SetEnvironmentVariable("VALVIVIO_SERVER", ManagementServer);
+            SetSetting("KeepAliveSleep", "1");
+            _program = new Program();
+        }
+
+        public void Dispose()
+        {
+            _program.Dispose();
+            _management.Close();
+        }
+
+        public void Heartbeat(string lines) => Files["/heartbeat"] = Encoding.UTF8.GetBytes(lines);
+
+        private void Serve()
+        {
+            while (_management.IsListening)
+            {
+                var context = _management.GetContext();
+                var path = context.Request.Url.AbsolutePath;
+                context.Response.StatusCode = Files.TryGetValue(path, out var file) ? 200 : 404;
+                if (path == "/heartbeat")
+                {
+                    // The device raises each heartbeat's lines once.
+                    Interlocked.Increment(ref HeartbeatRequests);
+                    Heartbeat(string.Empty);
+                }
+                context.Response.OutputStream.Write(file ?? new byte[0], 0, file?.Length ?? 0);
+                context.Response.Close();
+            }
+        }
+
+        public bool Logged(string text, int seconds = 10) =>
+            Until(() => Log.GetEvents().Any(e => e.RenderedMessage.Contains(text)), seconds);
+
+        public static bool Until(Func<bool> condition, int seconds = 10)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
+            {
+                if (condition())
+                {
+                    return true;
+                }
+            }
+            return condition();
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Changes an appSettings value of the running process (Mono's cached configuration).
+        /// </summary>
+        public static void SetSetting(string key, string value)
+        {
+            _ = ConfigurationManager.AppSettings;
+            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var configuration = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            configuration.AppSettings.Settings.Remove(key);
+            configuration.AppSettings.Settings.Add(key, value);
+        }
+
+        public static HttpResponseMessage Send(string verb, string path, string body = null)
+        {
+            using (var client = new HttpClient())
+            {
+                var request = new HttpRequestMessage(new HttpMethod(verb), Url + path);
+                if (body != null)
+                {
+                    request.Content = new StringContent(body);
+                }
+                var response = client.SendAsync(request).Result;
+                response.Content.LoadIntoBufferAsync().Wait();
+                return response;
+            }
+        }
+
+        /// <summary>
+        /// Builds a managed program that writes its arguments to argsFile.
+        /// </summary>
+        public static void BuildProbe(string exe, string argsFile)
+        {
+            var source = "class P { static void Main(string[] a) { System.IO.File.WriteAllText(@\"" + argsFile + "\", string.Join(\" \", a)); } }";
+            var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
+                new CompilerParameters { GenerateExecutable = true, OutputAssembly = exe }, source);
+            Assert.Empty(result.Errors);
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+
+    /// <summary>
+    /// A monitor on the service's named pipe: JSON events, each framed as BasePipe frames them.
+    /// </summary>
+    internal sealed class Monitor : IDisposable
+    {
+        private readonly NamedPipeClientStream _pipe;
+        private readonly BlockingCollection<string> _texts = new BlockingCollection<string>();
+
+        public Monitor(string pipeName = Program.PipeName)
+        {
+            _pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
+            _pipe.Connect(10000);
+            new Thread(Read) { IsBackground = true }.Start();
+        }
+
+        private void Read()
+        {
+            try
+            {
+                var length = new byte[4];
+                while (_pipe.Read(length, 0, 4) == 4)
+                {
+                    var data = new byte[BitConverter.ToInt32(length, 0)];
+                    for (var read = 0; read < data.Length;)
+                    {
+                        read += _pipe.Read(data, read, data.Length - read);
+                    }
+                    _texts.Add(Encoding.UTF8.GetString(data));
+                }
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        public void Send(EventAction action) => Write(JsonConvert.SerializeObject(new Event(EventType.Information, action)));
+
+        public void Write(string text)
+        {
+            var data = Encoding.UTF8.GetBytes(text);
+            _pipe.Write(BitConverter.GetBytes(data.Length), 0, 4);
+            _pipe.Write(data, 0, data.Length);
+            _pipe.Flush();
+        }
+
+        /// <summary>
+        /// The next event with this action, passing over others.
+        /// </summary>
+        public Event Next(EventAction action, int seconds = 10)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (_texts.TryTake(out var text, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+            {
+                var e = JsonConvert.DeserializeObject<Event>(text);
+                if (e.Action == action)
+                {
+                    return e;
+                }
+            }
+            throw new TimeoutException($"No {action} event");
+        }
+
+        public string NextText() => _texts.TryTake(out var text, 10000) ? text : throw new TimeoutException("No message");
+
+        public void Dispose() => _pipe.Dispose();
+    }
+}
