@@ -173,7 +173,7 @@ namespace QuasaVo.RDService.Tests
             pipe.PipeClosed += (sender, args) => closed.Set();
             using (pipe)
             {
-                using (var client = new Monitor("QuasaVoPipeTest"))
+                using (var client = new Monitor("QuasaVoPipeTest", false))
                 {
                     client.Write("first");
                     client.Write("second, {\"ü\": 1}");

@@ -149,32 +149,46 @@ namespace QuasaVo.RDService.Tests
     /// </summary>
     internal sealed class Monitor : IDisposable
     {
-        private readonly NamedPipeClientStream _pipe;
+        private NamedPipeClientStream _pipe;
         private readonly BlockingCollection<string> _texts = new BlockingCollection<string>();
 
-        public Monitor(string pipeName = Program.PipeName)
+        /// <summary>
+        /// Connects; with greeted, until the service greets with an event (a client that comes
+        /// while the service opens the pipe again for the next monitor may be dropped).
+        /// </summary>
+        public Monitor(string pipeName = Program.PipeName, bool greeted = true)
         {
-            _pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
-            _pipe.Connect(10000);
-            new Thread(Read) { IsBackground = true }.Start();
+            for (var attempt = 0; ; attempt++)
+            {
+                _pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
+                _pipe.Connect(10000);
+                new Thread(Read) { IsBackground = true }.Start();
+                if (!greeted || ServiceFixture.Until(() => _texts.Count > 0, 3) || attempt == 3)
+                {
+                    return;
+                }
+                _pipe.Dispose();
+                Thread.Sleep(500);
+            }
         }
 
         private void Read()
         {
+            var pipe = _pipe;
             try
             {
                 var length = new byte[4];
-                while (_pipe.Read(length, 0, 4) == 4)
+                while (pipe.Read(length, 0, 4) == 4)
                 {
                     var data = new byte[BitConverter.ToInt32(length, 0)];
                     for (var read = 0; read < data.Length;)
                     {
-                        read += _pipe.Read(data, read, data.Length - read);
+                        read += pipe.Read(data, read, data.Length - read);
                     }
                     _texts.Add(Encoding.UTF8.GetString(data));
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
             {
             }
         }
