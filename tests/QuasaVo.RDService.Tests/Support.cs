@@ -62,7 +62,15 @@ namespace QuasaVo.RDService.Tests
         {
             while (_management.IsListening)
             {
-                var context = _management.GetContext();
+                HttpListenerContext context;
+                try
+                {
+                    context = _management.GetContext();
+                }
+                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
+                {
+                    return;
+                }
                 var path = context.Request.Url.AbsolutePath;
                 context.Response.StatusCode = Files.TryGetValue(path, out var file) ? 200 : 404;
                 if (path == "/heartbeat")
