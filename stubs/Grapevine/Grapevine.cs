@@ -165,16 +165,10 @@ namespace Grapevine.Server
             Task.Run(Listen);
         }
 
-        public void Stop()
-        {
-            if (_listener.IsListening) _listener.Stop();
-        }
-
-        public void Dispose()
-        {
-            Stop();
-            _listener.Close();
-        }
+        /// <summary>
+        /// Stops the server: closing the listener stops it and ends the listening loop.
+        /// </summary>
+        public void Dispose() => _listener.Close();
 
         private static IEnumerable<Type> GetTypes(Assembly assembly)
         {
