@@ -93,7 +93,7 @@ namespace QuasaVo.Uidai
     }
 
     /// <summary>
-    /// Staging is 0. It is also the fallback AppSettings returns for unrecognised text.
+    /// Staging is 0. It is also the fallback ExeConfigurationAppSettings returns for unrecognised text.
     /// </summary>
     public enum ValviVioEnvironment
     {

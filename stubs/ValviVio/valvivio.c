@@ -5,7 +5,8 @@
  * layouts (a C# bool is a 4-byte int here, strings are char*). KeepAlive asks the management
  * server named by the environment variable VALVIVIO_SERVER (http://host:port or https://...)
  * for GET /heartbeat through the send/receive callback, and raises each line of the answer,
- * "<event number> <details>", as that SDK event.
+ * "<event number> <details>", as that SDK event; 100 (added) only while the reader is absent and
+ * 101 (removed) only while it is present, as a change of state.
  */
 #include <stdarg.h>
 #include <stdint.h>
@@ -147,6 +148,7 @@ static void raiseLines(char *text) {
         char *details = NULL;
         long type = strtol(line, &details, 10);
         while (*details == ' ') details++;
+        if ((type == DeviceAdded || type == DeviceRemoved) && present == (type == DeviceAdded)) continue;
         if (type == DeviceAdded) { present = 1; status = Ready; }
         if (type == DeviceRemoved) { present = 0; status = NotReady; }
         if (type > 0) raise_((int)type, details);
