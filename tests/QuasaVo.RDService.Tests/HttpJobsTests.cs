@@ -88,18 +88,20 @@ namespace QuasaVo.RDService.Tests
         }
 
         [Theory]
-        [InlineData("/rd/keepalive", "KeepAliveInfo")]
-        [InlineData("/rd/reset", "ResetInfo")]
-        [InlineData("/rd/rotatekeys", "RotateKeysInfo")]
-        [InlineData("/rd/reinit", "ReInitInfo")]
-        public void DeviceCommandsRunOnlyWhileAllowed(string path, string answer)
+        [InlineData("/rd/keepalive", "KeepAliveInfo", "")]
+        [InlineData("/rd/reset", "ResetInfo", "")]
+        [InlineData("/rd/rotatekeys", "RotateKeysInfo", "")]
+        [InlineData("/rd/reinit", "ReInitInfo", "ResetInfo KeepAliveInfo")]
+        public void DeviceCommandsRunOnlyWhileAllowed(string path, string answer, string parts)
         {
             Assert.Equal(HttpStatusCode.MethodNotAllowed, ServiceFixture.Send("GET", path).StatusCode);
 
             ServiceFixture.SetSetting("AllowHttpCommands", "true");
             try
             {
-                Assert.Equal(answer, Xml(ServiceFixture.Send("GET", path)).Name.LocalName);
+                var xml = Xml(ServiceFixture.Send("GET", path));
+                Assert.Equal(answer, xml.Name.LocalName);
+                Assert.Equal(parts, string.Join(" ", xml.Elements().Select(e => e.Name.LocalName)));
                 Assert.Equal(HttpStatusCode.MethodNotAllowed, ServiceFixture.Send("POST", path).StatusCode);
             }
             finally

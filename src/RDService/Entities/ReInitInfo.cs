@@ -5,8 +5,8 @@ namespace QuasaVo.RDService.Entities
     [XmlType("ReInitInfo")]
     public sealed class ReInitInfo
     {
-        public ResetInfo ResetInfo { get; }
-        public KeepAliveInfo KeepAliveInfo { get; }
+        public ResetInfo ResetInfo { get; set; }
+        public KeepAliveInfo KeepAliveInfo { get; set; }
 
         /// <summary>
         /// Starts both parts from fresh defaults, so neither property is null after this overload.
