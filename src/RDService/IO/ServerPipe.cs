@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -20,7 +21,7 @@ namespace QuasaVo.RDService.IO
             AsyncReaderStart = asyncReaderStart;
             PipeName = pipeName;
 
-            // Local users may read, write and create new instances of the pipe, but cannot change
+            // Local users may read and write the pipe, but cannot create new instances of it, change
             // its permissions or take ownership.
             var security = new PipeSecurity();
             var builtinUsers = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
@@ -28,7 +29,7 @@ namespace QuasaVo.RDService.IO
             var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
             var pipeRightsRWX = PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes
                         | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes
-                        | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadPermissions;
+                        | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions;
 
             security.AddAccessRule(new PipeAccessRule(builtinUsers, pipeRightsRWX, AccessControlType.Allow));
             // Creator owner and LocalSystem get full control, so the service account can still
@@ -56,9 +57,16 @@ namespace QuasaVo.RDService.IO
 
         protected void PipeConnected(IAsyncResult ar)
         {
-            // Rethrows any failure of the wait, and then neither Connected nor the reader start
-            // runs.
-            ServerPipeStream.EndWaitForConnection(ar);
+            // A pipe closed while waiting, or a failed wait, ends here: neither Connected nor the
+            // reader start runs.
+            try
+            {
+                ServerPipeStream.EndWaitForConnection(ar);
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            {
+                return;
+            }
             // Connected always fires before reading begins.
             Connected?.Invoke(this, new EventArgs());
             AsyncReaderStart(this);
