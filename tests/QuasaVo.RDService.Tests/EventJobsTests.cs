@@ -146,8 +146,16 @@ namespace QuasaVo.RDService.Tests
                 ServiceFixture.SetSetting("AutoUpgrade", "true");
                 try
                 {
+                    // The setup is taken over HTTPS only.
                     RaiseDeviceEvents(monitor, "200 {\"upgradeVersion\":\"1.2.4\",\"downloadUrl\":\"" + url + "\"}");
-                    Assert.Equal("RD Service 1.2.4 update is available. Updating RD Service automatically ...", monitor.Next(EventAction.Notification).Message);
+                    Assert.True(_service.Logged("Download URL is not HTTPS"));
+                    Assert.False(File.Exists(started));
+
+                    using (var https = new HttpsFile(File.ReadAllBytes(probe)))
+                    {
+                        RaiseDeviceEvents(monitor, "200 {\"upgradeVersion\":\"1.2.4\",\"downloadUrl\":\"" + https.Url + "\"}");
+                        Assert.Equal("RD Service 1.2.4 update is available. Updating RD Service automatically ...", monitor.Next(EventAction.Notification).Message);
+                    }
                     Assert.True(ServiceFixture.Until(() => File.Exists(started)));
                     Assert.Equal("/S /PRESERVE=1", File.ReadAllText(started));
                     Assert.Equal(File.ReadAllBytes(probe), File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "NBRDServiceSetup.exe")));

@@ -2,13 +2,17 @@ using System;
 using System.CodeDom.Compiler;
 using System.Collections.Concurrent;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using log4net.Appender;
@@ -144,6 +148,73 @@ namespace QuasaVo.RDService.Tests
             var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
                 new CompilerParameters { GenerateExecutable = true, OutputAssembly = exe }, source);
             Assert.Empty(result.Errors);
+        }
+    }
+
+    /// <summary>
+    /// Serves one file over HTTPS on 127.0.0.1 with a new self-signed certificate (openssl), which
+    /// Mono trusts, through its user trust folder, until this is disposed.
+    /// </summary>
+    internal sealed class HttpsFile : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly string _trusted;
+        public readonly string Url;
+
+        public HttpsFile(byte[] file)
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "https-file")).FullName;
+            string hash;
+            using (var openssl = Process.Start(new ProcessStartInfo("sh", "-c \"" +
+                "openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -days 1 -keyout key.pem -out cert.pem 2>/dev/null && " +
+                "openssl pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -passout pass: -in cert.pem -inkey key.pem -out cert.pfx && " +
+                "openssl x509 -in cert.pem -noout -subject_hash\"") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                hash = openssl.StandardOutput.ReadToEnd().Trim();
+                openssl.WaitForExit();
+            }
+            var trust = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust"));
+            _trusted = Path.Combine(trust.FullName, hash + ".0");
+            File.Copy(Path.Combine(dir, "cert.pem"), _trusted, true);
+            var certificate = new X509Certificate2(Path.Combine(dir, "cert.pfx"), string.Empty);
+            _listener.Start();
+            Url = $"https://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/setup.exe";
+            new Thread(() => Serve(certificate, file)) { IsBackground = true }.Start();
+        }
+
+        private void Serve(X509Certificate2 certificate, byte[] file)
+        {
+            while (true)
+            {
+                try
+                {
+                    using (var client = _listener.AcceptTcpClient())
+                    using (var ssl = new SslStream(client.GetStream()))
+                    {
+                        ssl.AuthenticateAsServer(certificate);
+                        var request = new StreamReader(ssl);
+                        while (request.ReadLine()?.Length > 0)
+                        {
+                        }
+                        var head = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {file.Length}\r\nConnection: close\r\n\r\n");
+                        ssl.Write(head, 0, head.Length);
+                        ssl.Write(file, 0, file.Length);
+                    }
+                }
+                catch (Exception e) when (e is IOException || e is AuthenticationException)
+                {
+                }
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                {
+                    return;
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+            File.Delete(_trusted);
         }
     }
 

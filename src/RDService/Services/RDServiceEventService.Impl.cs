@@ -314,6 +314,12 @@ namespace QuasaVo.RDService.Services
 
         private void DownloadFile(string downloadUrl, string destination)
         {
+            // The setup is run once downloaded, so it is taken over HTTPS only.
+            if (new Uri(downloadUrl).Scheme != Uri.UriSchemeHttps)
+            {
+                throw new ApplicationException("Download URL is not HTTPS");
+            }
+
             using (var client = new HttpClient(new HttpClientHandler()))
             {
                 var fileData = client.GetByteArrayAsync(downloadUrl).Result;
@@ -390,12 +396,13 @@ namespace QuasaVo.RDService.Services
                         CreateNoWindow = true
                     };
 
-                    var process = new Process
+                    using (var process = new Process
                     {
                         StartInfo = processInfo
-                    };
-
-                    process.Start();
+                    })
+                    {
+                        process.Start();
+                    }
                 }
 
                 _logger.InfoFormat("Upgrade command executed");
@@ -416,12 +423,13 @@ namespace QuasaVo.RDService.Services
                     CreateNoWindow = true
                 };
 
-                var process = new Process
+                using (var process = new Process
                 {
                     StartInfo = processInfo
-                };
-
-                process.Start();
+                })
+                {
+                    process.Start();
+                }
 
                 _logger.InfoFormat("Destroy command executed");
             }
@@ -506,6 +514,9 @@ namespace QuasaVo.RDService.Services
         public void Dispose()
         {
             Stop();
+            _sendAliveTimer.Dispose();
+            _keepAliveTimer.Dispose();
+            _keepAliveEvent.Dispose();
         }
 
         #endregion
