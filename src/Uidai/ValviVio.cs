@@ -46,9 +46,10 @@ namespace QuasaVo.Uidai {
             public bool bHasBluetooth;
             
             /// <summary>
-            /// This field stays private and is still marshaled. Its position after bHasBluetooth is
-            /// part of the native layout.
+            /// This field stays private and is still marshaled, inline as the six address bytes. Its
+            /// position after bHasBluetooth is part of the native layout.
             /// </summary>
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
             private byte[] aBluetoothAddress;
 
             internal ValviVioServiceInfoAData(ValviVioServiceInfo serviceInfo) {
