@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -193,11 +192,9 @@ namespace QuasaVo.RDService.Tests
             // Closed while still waiting for a client, it leaves the process running. The test host
             // forgives exceptions on pool threads, so this runs in a process of its own.
             var exe = Path.Combine(Path.GetDirectoryName(typeof(ServerPipe).Assembly.Location), "pipe-closed-waiting.exe");
-            var source = "class P { static void Main() { var pipe = (System.IDisposable)System.Activator.CreateInstance(" +
+            ServiceFixture.Compile(exe, "class P { static void Main() { var pipe = (System.IDisposable)System.Activator.CreateInstance(" +
                 "System.Type.GetType(\"QuasaVo.RDService.IO.ServerPipe, QuasaVo.RDService\"), \"QuasaVoPipeWaiting\", null);" +
-                " System.Threading.Thread.Sleep(300); pipe.Dispose(); System.Threading.Thread.Sleep(1000); } }";
-            Assert.Empty(new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
-                new CompilerParameters { GenerateExecutable = true, OutputAssembly = exe }, source).Errors);
+                " System.Threading.Thread.Sleep(300); pipe.Dispose(); System.Threading.Thread.Sleep(1000); } }");
             using (var run = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false }))
             {
                 Assert.True(run.WaitForExit(10000));

@@ -144,7 +144,11 @@ namespace QuasaVo.RDService.Tests
         /// </summary>
         public static void BuildProbe(string exe, string argsFile)
         {
-            var source = "class P { static void Main(string[] a) { System.IO.File.WriteAllText(@\"" + argsFile + "\", string.Join(\" \", a)); } }";
+            Compile(exe, "class P { static void Main(string[] a) { System.IO.File.WriteAllText(@\"" + argsFile + "\", string.Join(\" \", a)); } }");
+        }
+
+        public static void Compile(string exe, string source)
+        {
             var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
                 new CompilerParameters { GenerateExecutable = true, OutputAssembly = exe }, source);
             Assert.Empty(result.Errors);
