@@ -100,7 +100,7 @@ namespace QuasaVo.Uidai {
             IntPtr pParam);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate int ValviVioSendRecieveProcA(
+        private delegate int ValviVioSendReceiveProcA(
             IntPtr psPacket,
             IntPtr psResponsePacket,
             IntPtr pParam);
@@ -133,7 +133,7 @@ namespace QuasaVo.Uidai {
             public ValviVioEventProc pEventProc;
             public IntPtr pEventProcParam;
             [MarshalAs(UnmanagedType.FunctionPtr)]
-            public ValviVioSendRecieveProcA pSendReceiveProc;
+            public ValviVioSendReceiveProcA pSendReceiveProc;
             public IntPtr pSendReceiveProcParam;
             [MarshalAs(UnmanagedType.FunctionPtr)]
             public ValviVioPreviewProcA pPreviewProc;
@@ -149,7 +149,7 @@ namespace QuasaVo.Uidai {
                 IntPtr logProcParam,
                 ValviVioEventProc eventProc,
                 IntPtr eventProcParam,
-                ValviVioSendRecieveProcA sendReceiveProc, 
+                ValviVioSendReceiveProcA sendReceiveProc, 
                 IntPtr sendReceiveProcParam,
                 ValviVioPreviewProcA previewProc, 
                 IntPtr previewProcParam,
@@ -465,7 +465,7 @@ namespace QuasaVo.Uidai {
         /// memory.
         /// </summary>
         private static readonly ValviVioEventProc ValviVioEventCallback = OnEvent;
-        private static readonly ValviVioSendRecieveProcA ValviVioSendRecieveCallback = OnSendReceive;
+        private static readonly ValviVioSendReceiveProcA ValviVioSendReceiveCallback = OnSendReceive;
         private static readonly ValviVioLogProcA ValviVioLogCallback = OnLog;
         private static readonly ValviVioPreviewProcA ValviVioPreviewCallback = OnPreview;
         private static readonly ValviVioCaptureFaceProcA ValviVioCaptureFaceCallback = OnCaptureFace;
@@ -688,7 +688,7 @@ namespace QuasaVo.Uidai {
                 new ValviVioServiceCallbackInfoAData(
                     (logEvent != null ? ValviVioLogCallback : null), IntPtr.Zero,
                     (eventEvent != null ? ValviVioEventCallback : null), IntPtr.Zero,
-                    (sendReceiveEvent != null ? ValviVioSendRecieveCallback : null), IntPtr.Zero,
+                    (sendReceiveEvent != null ? ValviVioSendReceiveCallback : null), IntPtr.Zero,
                     (previewEvent != null ? ValviVioPreviewCallback : null), IntPtr.Zero,
                     (faceCaptureEvent != null ? ValviVioCaptureFaceCallback : null), IntPtr.Zero
                 );

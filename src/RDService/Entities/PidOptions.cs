@@ -104,12 +104,12 @@ namespace QuasaVo.RDService.Entities
         /// <summary>
         /// "10000" stays when the attribute is missing or empty.
         /// </summary>
-        private string pimeout = "10000";
+        private string timeout = "10000";
         [XmlAttribute("timeout")]
         public string Timeout
         {
-            get => this.pimeout;
-            set => this.pimeout = string.IsNullOrEmpty(value) ? this.pimeout : value;
+            get => this.timeout;
+            set => this.timeout = string.IsNullOrEmpty(value) ? this.timeout : value;
         }
         [XmlAttribute("otp")]
         public string Otp { get; set; }

@@ -327,7 +327,7 @@ namespace QuasaVo.RDService.Services
             }
         }
 
-        private void WaitExtrernalSetup(TimeSpan waitTime)
+        private void WaitExternalSetup(TimeSpan waitTime)
         {
             var startWaitTime = DateTime.Now;
             while (true)
@@ -388,7 +388,7 @@ namespace QuasaVo.RDService.Services
                         _eventTransportService.Send(new Entities.Event(EventType.Information, EventAction.Notification, $"RD Service {upgradeInfo.UpgradeVersion} update is available. Updating RD Service automatically ..."));
                     }
 
-                    WaitExtrernalSetup(TimeSpan.FromSeconds(30));
+                    WaitExternalSetup(TimeSpan.FromSeconds(30));
 
                     var processInfo = new ProcessStartInfo(setupLocation, "/S /PRESERVE=1")
                     {
@@ -415,7 +415,7 @@ namespace QuasaVo.RDService.Services
             {
                 var uninstallPath = Path.Combine(_platformService.GetAppFolder(), "Uninstall.exe");
 
-                WaitExtrernalSetup(TimeSpan.FromSeconds(30));
+                WaitExternalSetup(TimeSpan.FromSeconds(30));
 
                 var processInfo = new ProcessStartInfo(uninstallPath, "/S")
                 {
@@ -460,10 +460,10 @@ namespace QuasaVo.RDService.Services
                         break;
 
                     case EventAction.RequestRotateKeys:
-                        var rotateKeysessage = JsonConvert.SerializeObject(_rdService.RotateKeys());
+                        var rotateKeysMessage = JsonConvert.SerializeObject(_rdService.RotateKeys());
                         if (_eventTransportService.IsConnected)
                         {
-                            _eventTransportService.Send(new Entities.Event(EventType.Information, EventAction.RotateKeys, rotateKeysessage));
+                            _eventTransportService.Send(new Entities.Event(EventType.Information, EventAction.RotateKeys, rotateKeysMessage));
                         }
                         break;
                 }
