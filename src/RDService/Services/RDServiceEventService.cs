@@ -126,13 +126,13 @@ namespace QuasaVo.RDService.Services
                 _exitKeepAliveThread = true;
                 KeepAlive();
                 _keepAliveThread.Join();
-                _keepAliveTimer.Change(-1, -1);
+                _keepAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
         private void StopSendAlive()
         {
-            _sendAliveTimer.Change(-1, -1);
+            _sendAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         private void KeepAlive()
