@@ -15,7 +15,7 @@ namespace QuasaVo.RDService.Misc
             var result = new byte[szEncrypt.Length];
             for (var i = 0; i < result.Length; i++)
             {
-                result[i] = (byte)((int)szEncrypt[i] ^ (int)chKey[i % chKey.Length]);
+                result[i] = (byte)(szEncrypt[i] ^ chKey[i % chKey.Length]);
             }
 
             return Encoding.ASCII.GetString(result);

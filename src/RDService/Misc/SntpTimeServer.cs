@@ -40,9 +40,7 @@ namespace QuasaVo.RDService.Misc
                 try
                 {
                     var packet = this._ntp.GetTime();
-                    var date = DateTime.Now;
-                    date = date.AddTicks(packet.TimeOffset.ToTicks());
-                    return date;
+                    return DateTime.Now.AddTicks(packet.TimeOffset.ToTicks());
                 }
                 catch (Exception)
                 {
