@@ -1,5 +1,3 @@
-using System.Security.Permissions;
-
 namespace QuasaVo.System
 {
     public interface IQuasaVoException

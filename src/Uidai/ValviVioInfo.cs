@@ -1,5 +1,3 @@
-using System;
-
 namespace QuasaVo.Uidai
 {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using QuasaVo.RDService.Entities;
 
 namespace QuasaVo.RDService.Exceptions

@@ -1,5 +1,4 @@
 using log4net;
-using QuasaVo.RDService.Misc.Ntp;
 using QuasaVo.RDService.Settings;
 using System;
 using System.Threading;

@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using QuasaVo.RDService.Settings;
-
 namespace QuasaVo.RDService.Services
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using log4net;
 using Newtonsoft.Json;
 using QuasaVo.RDService.Entities;

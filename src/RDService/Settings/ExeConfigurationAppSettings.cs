@@ -1,4 +1,3 @@
-using QuasaVo.RDService.Settings;
 using QuasaVo.Uidai;
 using System;
 using System.Configuration;

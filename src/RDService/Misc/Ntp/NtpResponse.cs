@@ -1,5 +1,3 @@
-using System.Net.Sockets;
-
 namespace QuasaVo.RDService.Misc.Ntp
 {
     class NtpResponse
