@@ -476,7 +476,7 @@ namespace QuasaVo.RDService.Services
 
         #endregion
 
-        #region IRDServiceEventTransport implementation
+        #region IRDServiceEventService implementation
 
         public bool IsRunning { get; private set; }
 
@@ -509,7 +509,7 @@ namespace QuasaVo.RDService.Services
 
         #endregion
 
-        #region IDispose implementation
+        #region IDisposable implementation
 
         public void Dispose()
         {
