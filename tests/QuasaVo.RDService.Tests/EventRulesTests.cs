@@ -24,7 +24,7 @@ namespace QuasaVo.RDService.Tests
             public ResetInfo Reset() => new ResetInfo();
             public RotateKeysInfo RotateKeys() => new RotateKeysInfo();
             public KeepAliveInfo KeepAlive() => new KeepAliveInfo();
-            public DeviceInfo GetDeviceinfo() => Info();
+            public DeviceInfo GetDeviceInfo() => Info();
             public PidData Capture(string pidOptions) => throw new NotSupportedException();
         }
 

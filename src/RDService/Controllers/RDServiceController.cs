@@ -181,7 +181,7 @@ namespace QuasaVo.RDService.Controllers
                     return SendErrorResponse(context, HttpStatusCode.MethodNotAllowed, "Method not allowed");
                 }
 
-                return SendResponse(context, HttpStatusCode.Ok, Serialize(_rdService.GetDeviceinfo()));
+                return SendResponse(context, HttpStatusCode.Ok, Serialize(_rdService.GetDeviceInfo()));
             }
             catch (Exception e)
             {

@@ -24,7 +24,7 @@ namespace QuasaVo.RDService.Services
 
         KeepAliveInfo KeepAlive();
 
-        DeviceInfo GetDeviceinfo();
+        DeviceInfo GetDeviceInfo();
 
         /// <summary>
         /// Takes the raw PID options text. Status reports the ValviVioStatus that

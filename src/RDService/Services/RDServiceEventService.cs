@@ -275,7 +275,7 @@ namespace QuasaVo.RDService.Services
 
                 try
                 {
-                    var deviceInfo = _rdService.GetDeviceinfo();
+                    var deviceInfo = _rdService.GetDeviceInfo();
 
                     var deviceStatus = string.IsNullOrEmpty(deviceInfo.Error) ? "Ready" : deviceInfo.Error;
                     var serialNumber = deviceInfo.AdditionalInfo?.Parameters?.FirstOrDefault(x => x.Name.Equals("serialNo"))?.Value;

@@ -87,7 +87,7 @@ namespace QuasaVo.RDService.Services
             return new KeepAliveInfo();
         }
 
-        public DeviceInfo GetDeviceinfo() => WithoutHiddenInfo(ValviVio.GetDeviceInfo().Deserialize<DeviceInfo>());
+        public DeviceInfo GetDeviceInfo() => WithoutHiddenInfo(ValviVio.GetDeviceInfo().Deserialize<DeviceInfo>());
 
         public PidData Capture(string pidOptions)
         {
